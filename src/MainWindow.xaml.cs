@@ -92,7 +92,7 @@ namespace IxneTix
             
             // The socket is connected before any sensor event can write to it; the sensor chooser
             // may raise KinectChanged only after this point.
-            s.Connect("203.0.113.10",9999);
+            s.Connect(System.Configuration.ConfigurationManager.AppSettings["ServerAddress"],9999);
             
             this.socketWriter = SocketManager.Instance;
 
