@@ -184,17 +184,17 @@ namespace IxneTix
                         for (int i = 0, j = 0; i < rawDepthData.Length; i++, j = j + stride)
                         {
                             // The low three bits hold the player index; zero means no player at
-                            // that pixel, so that pixel is painted with both bytes 255.
+                            // that pixel, which is painted black; a player's pixels are white.
                             player_index = rawDepthData[i] & 0x07;
                             if (player_index == 0)
                             {
-                                data[j] = 255;
-                                data[j + 1] = 255;
+                                data[j] = 0;
+                                data[j + 1] = 0;
                             }
                             else
                             {
-                                data[j] = 0;
-                                data[j + 1] = 0;
+                                data[j] = 255;
+                                data[j + 1] = 255;
                             }
                         }
                         DepthImage.Source = BitmapSource.Create(depthFrame.Width, depthFrame.Height, 96, 96, PixelFormats.Gray16, null, data, bytespertimes);
@@ -436,8 +436,8 @@ namespace IxneTix
         private void AudioSourceSoundSourceAngleChanged(object sender, SoundSourceAngleChangedEventArgs e)
         {
             // The angle is negated so negative values point to the image's right side, which is
-            // where the nurse rectangle is; below -12 degrees is credited to the anesthetist and
-            // lights the right rectangle, and above 12 to the nurse on the left.
+            // where the nurse rectangle is; below -12 degrees is credited to the nurse and lights
+            // the right rectangle, and above 12 to the anesthetist on the left.
             audioAngle = -e.Angle;
             this.audioAngleLabel.Text = audioAngle.ToString();
             if (audioAngle < -12)
@@ -445,7 +445,7 @@ namespace IxneTix
                 this.rectangleLeft.Opacity = 0.1;
                 this.rectangleCenter.Opacity = 0.1;
                 this.rectangleRight.Opacity = 0.5;
-                gameStatus.talkingPlayer = GameStatus.ANESTH_NAME;
+                gameStatus.talkingPlayer = GameStatus.NURSE_NAME;
             }
             else if (audioAngle < 12)
             {
@@ -459,7 +459,7 @@ namespace IxneTix
                 this.rectangleLeft.Opacity = 0.5;
                 this.rectangleCenter.Opacity = 0.1;
                 this.rectangleRight.Opacity = 0.1;
-                gameStatus.talkingPlayer = GameStatus.NURSE_NAME;
+                gameStatus.talkingPlayer = GameStatus.ANESTH_NAME;
             }
         }
 
@@ -548,7 +548,7 @@ namespace IxneTix
             this.labelCommandID.Content = this.gameStatus.expectedCommandID;
             this.labelCommandPlayer.Content = this.gameStatus.expectedCharacterName;
             this.labelCommandType.Content = this.gameStatus.commandType;
-            this.labelCommandAnswer.Content = this.gameStatus.expectedCommand.ToString();
+            this.labelCommandAnswer.Content = String.Join(",", this.gameStatus.expectedCommand);
 
 
         }
