@@ -48,7 +48,7 @@ namespace Microsoft.Samples.Kinect.SwipeGestureRecognizer
 
         public void Recognize(object sender, SkeletonFrame frame, Skeleton[] skeletons)
         {
-            Skeleton[] tracked = skeletons.Where(skeleton => skeleton != null && skeleton.TrackingState == SkeletonTrackingState.Tracked).ToArray();
+            Skeleton[] tracked = skeletons.Where(skeleton => skeleton.TrackingState == SkeletonTrackingState.Tracked).ToArray();
             foreach (int gone in paths.Keys.Except(tracked.Select(skeleton => skeleton.TrackingId)).ToList())
             {
                 paths.Remove(gone);
