@@ -45,6 +45,7 @@ namespace IxneTix {
         tcpClient.Connect(serverEndPoint);
       } catch (SocketException e) {
         Console.Write("Socket error: " + e);
+        tcpClient.Close();
         return false;
       }
 
@@ -68,6 +69,8 @@ namespace IxneTix {
           Console.Write("written: " + msg);
         } catch(IOException e) {
           Console.Write("unable to write on socket: " + e);
+        } catch(ObjectDisposedException e) {
+          Console.Write("unable to write on socket: " + e);
         }
       }
     }
@@ -76,11 +79,15 @@ namespace IxneTix {
       using(StreamReader sr = new StreamReader(tcpClient.GetStream(), System.Text.Encoding.UTF8)) {
         String line;
 
-        // ReadLine returns null when the server closes the connection, which ends the thread and
-        // disposes the stream.
-        while((line = sr.ReadLine()) != null) {
-          System.Console.WriteLine(line);
-          GameStatus.Instance.ParseUpdateStatus(line);
+        // ReadLine returns null when the server closes the connection, and throws when it is
+        // reset; either ends the thread and disposes the stream.
+        try {
+          while((line = sr.ReadLine()) != null) {
+            System.Console.WriteLine(line);
+            GameStatus.Instance.ParseUpdateStatus(line);
+          }
+        } catch(IOException e) {
+          Console.Write("unable to read from socket: " + e);
         }
       }
     }

@@ -34,6 +34,14 @@ namespace IxneTix.Tests {
       return reader.ReadLine();
     }
 
+    /// <summary>Closes the server's side, with a reset when asked, and waits for the read thread to end.</summary>
+    public void Leave(bool reset) {
+      if(reset) client.LingerState = new LingerOption(true, 0);
+      client.Client.Close();
+      var readThread = (System.Threading.Thread)typeof(SocketManager).GetField("readThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SocketManager.Instance);
+      Assert.True(readThread.Join(5000));
+    }
+
     public void Dispose() {
       client.Close();
       listener.Stop();

@@ -67,6 +67,21 @@ namespace IxneTix.Tests {
       }
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ServerLeavingEndsTheReaderAndDropsLaterWrites(bool reset) {
+      Object unhandled = null;
+      UnhandledExceptionEventHandler onUnhandled = (sender, e) => unhandled = e.ExceptionObject;
+      AppDomain.CurrentDomain.UnhandledException += onUnhandled;
+      using(var server = new GameServer()) {
+        server.Leave(reset);
+        SocketManager.Instance.WriteOnSocket("next");
+      }
+      AppDomain.CurrentDomain.UnhandledException -= onUnhandled;
+      Assert.Null(unhandled);
+    }
+
     [Fact]
     public void ConnectWithNoServerListeningFails() {
       var listener = new TcpListener(IPAddress.Loopback, 0);
