@@ -115,7 +115,9 @@ namespace IxneTix
                     args.OldSensor.ColorStream.Disable();
                     args.OldSensor.DepthStream.Disable();
                     args.OldSensor.SkeletonStream.Disable();
-                }catch (InvalidOperationException){ error = true; }
+                }catch (InvalidOperationException){
+                    // An unplugged old sensor throws here; that does not stop the new one.
+                }
             }
 
             if (args.NewSensor != null){
@@ -138,9 +140,8 @@ namespace IxneTix
                 
             }
 
-            // Handlers are attached only when neither sensor threw; with no new sensor present,
-            // NewSensor is null here and the handler wiring below would throw.
-            if (!error)
+            // Handlers are attached only when a new sensor is present and enabling it did not throw.
+            if (!error && args.NewSensor != null)
             {
                 sensor = args.NewSensor;
 
@@ -261,9 +262,10 @@ namespace IxneTix
                     frame.CopySkeletonDataTo(this.skeletons);
 
 
-                    // All three ids are cleared each frame so a player who left is reported off by
-                    // updateCharactersState below.
+                    // All three ids and role labels are cleared each frame so a player who left is
+                    // reported off by updateCharactersState below and the label is no longer bold.
                     anestLastId = surgeonLastId = nurseLastId = -1;
+                    labelAnes.FontWeight = labelChir.FontWeight = labelInf.FontWeight = System.Windows.FontWeights.Normal;
 
                     for (var i = 0; i < skeletons.Length; i++)
                         {
