@@ -177,12 +177,12 @@ namespace IxneTix
                     var rawDepthData = new short[depthFrame.PixelDataLength];
                     depthFrame.CopyPixelDataTo(rawDepthData);
                     // Gray16 needs two bytes per pixel, so a 640-pixel row is 1280 bytes.
-                    int stride = 2;
-                    int bytespertimes = depthFrame.Width * stride;
+                    int bytesPerPixel = 2;
+                    int stride = depthFrame.Width * bytesPerPixel;
                     int player_index;
-                    var data = new byte[depthFrame.Height * bytespertimes];
+                    var data = new byte[depthFrame.Height * stride];
 
-                        for (int i = 0, j = 0; i < rawDepthData.Length; i++, j = j + stride)
+                        for (int i = 0, j = 0; i < rawDepthData.Length; i++, j = j + bytesPerPixel)
                         {
                             // The low three bits hold the player index; zero means no player at
                             // that pixel, which is painted black; a player's pixels are white.
@@ -198,7 +198,7 @@ namespace IxneTix
                                 data[j + 1] = 255;
                             }
                         }
-                        DepthImage.Source = BitmapSource.Create(depthFrame.Width, depthFrame.Height, 96, 96, PixelFormats.Gray16, null, data, bytespertimes);
+                        DepthImage.Source = BitmapSource.Create(depthFrame.Width, depthFrame.Height, 96, 96, PixelFormats.Gray16, null, data, stride);
                      
                     interaction.ProcessDepth(depthFrame.GetRawPixelData(), depthFrame.Timestamp);
                 }
