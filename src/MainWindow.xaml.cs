@@ -88,11 +88,9 @@ namespace IxneTix
             circles[5] = ellipse6;
 
             
-            SocketManager s = SocketManager.Instance;
-            
             // The socket is connected before any sensor event can write to it; the sensor chooser
             // may raise KinectChanged only after this point.
-            s.Connect(System.Configuration.ConfigurationManager.AppSettings["ServerAddress"],9999);
+            SocketManager.Instance.Connect(System.Configuration.ConfigurationManager.AppSettings["ServerAddress"],9999);
             
             this.socketWriter = SocketManager.Instance;
 
@@ -147,7 +145,7 @@ namespace IxneTix
 
                 sensor.DepthFrameReady += Sensor_DepthFrameReady;
                 sensor.ColorFrameReady += Sensor_ColorFrameReady;
-                var audioStream = sensor.AudioSource.Start();
+                sensor.AudioSource.Start();
                 sensor.AudioSource.SoundSourceAngleChanged += AudioSourceSoundSourceAngleChanged;
                 // The app picks which skeletons get full tracking; checkActivePlayer calls
                 // ChooseSkeletons with the active player's id.
